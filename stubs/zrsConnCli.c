@@ -9,6 +9,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <time.h>
 #include <openssl/evp.h>
 #include <openssl/rand.h>
 #include <openssl/sha.h>
@@ -30,14 +31,16 @@ typedef void (*OnLogMessage)(const char *message, int16_t level);
 typedef struct { char name[64], password[64]; uint32_t level[4]; } User;
 typedef struct { char name[64]; int text; double number; char string[256]; uint64_t status; FILETIME time; } Variable;
 typedef struct { int64_t ms; char variable[64], text[256]; } Alarm;
-typedef struct { int used, user; GUID id; OnSessionAbort onEnd; } Session;
+typedef struct { int64_t ms; char user[64], text[320]; } Event;
+typedef struct { int used, user; GUID id; OnSessionAbort onEnd; OnBulkChange onChange; char advised[MAX_ITEMS]; } Session;
 
 static char servers[MAX_ITEMS][64], projects[MAX_ITEMS][64];
 static User users[MAX_ITEMS];
 static Variable variables[MAX_ITEMS];
 static Alarm alarms[MAX_ITEMS];
 static Session sessions[MAX_ITEMS];
-static int serverCount, projectCount, userCount, variableCount, alarmCount;
+static Event *events;
+static int serverCount, projectCount, userCount, variableCount, alarmCount, eventCount;
 static OnLogMessage logMessage;
 
 static void logText(int16_t level, const char *format, ...)
@@ -50,6 +53,52 @@ static void logText(int16_t level, const char *format, ...)
     if (logMessage) {
         logMessage(message, level);
     }
+}
+
+/* Now as a FILETIME count: 100 ns steps since 1601-01-01 UTC. */
+static int64_t fileTimeNow(void)
+{
+    struct timespec now;
+    clock_gettime(CLOCK_REALTIME, &now);
+    return (int64_t)now.tv_sec * 10000000 + now.tv_nsec / 100 + 116444736000000000LL;
+}
+
+/* Keeps an event of the runtime, stamped now in ms since 1970. */
+static void record(const char *user, const char *format, ...)
+{
+    va_list args;
+    events = realloc(events, (eventCount + 1) * sizeof *events);
+    Event *event = &events[eventCount++];
+    event->ms = fileTimeNow() / 10000 - 11644473600000LL;
+    snprintf(event->user, sizeof event->user, "%s", user);
+    va_start(args, format);
+    vsnprintf(event->text, sizeof event->text, format, args);
+    va_end(args);
+}
+
+static Variable *findVariable(const char *name)
+{
+    for (int i = 0; i < variableCount; i++) {
+        if (strcmp(variables[i].name, name) == 0) {
+            return &variables[i];
+        }
+    }
+    return NULL;
+}
+
+static void report(Session *session, Variable *variable)
+{
+    session->onChange(variable->name, variable->status, variable->time, variable->text ? 2 : 1, variable->number,
+                      variable->string);
+}
+
+static void xmlText(FILE *out, const char *tag, const char *text)
+{
+    fprintf(out, "<%s>", tag);
+    for (; *text; text++) {
+        fputs(*text == '&' ? "&amp;" : *text == '<' ? "&lt;" : *text == '>' ? "&gt;" : (char[]){*text, 0}, out);
+    }
+    fprintf(out, "</%s>", tag);
 }
 
 static int find(char names[][64], int count, const char *name)
@@ -157,6 +206,22 @@ static uint32_t reach(const char *server, const char *project, const char *conne
     return S_OK;
 }
 
+/* Closes the XML stream and hands it on as UTF-16 from malloc. */
+static uint32_t finish(FILE *out, char **xml, uint16_t **result)
+{
+    fclose(out);
+    *result = utf16(*xml, NULL);
+    free(*xml);
+    return S_OK;
+}
+
+/* Newest first */
+static int newer(const void *a, const void *b)
+{
+    int64_t difference = ((const Alarm *)b)->ms - ((const Alarm *)a)->ms;
+    return difference > 0 ? 1 : difference < 0 ? -1 : 0;
+}
+
 __attribute__((constructor)) static void load(void)
 {
     Dl_info info;
@@ -190,6 +255,8 @@ __attribute__((constructor)) static void load(void)
             variable->text = strcmp(type, "text") == 0;
             snprintf(variable->string, sizeof variable->string, "%s", variable->text ? value + rest : "");
             variable->number = variable->text ? 0 : atof(value + rest);
+            int64_t now = fileTimeNow();
+            variable->time = (FILETIME){(int32_t)now, (int32_t)(now >> 32)};
         } else if (strcmp(kind, "alarm") == 0 && alarmCount < MAX_ITEMS) {
             Alarm *alarm = &alarms[alarmCount++];
             sscanf(value, "%" SCNd64 " %63s %n", &alarm->ms, alarm->variable, &rest);
@@ -197,6 +264,7 @@ __attribute__((constructor)) static void load(void)
         }
     }
     fclose(file);
+    qsort(alarms, alarmCount, sizeof *alarms, newer);
 }
 
 uint32_t StartSession(const char *server, const char *project, const char *connector, const char *userName,
@@ -232,6 +300,7 @@ uint32_t StartSession(const char *server, const char *project, const char *conne
     *level3 = users[user].level[2];
     *level4 = users[user].level[3];
     logText(0, "Session of user '%s' started on project '%s'", userName, project);
+    record(userName, "Session started");
     return S_OK;
 }
 
@@ -243,6 +312,7 @@ int EndSession(GUID sessionId)
     }
     session->used = 0;
     logText(0, "Session of user '%s' ended", users[session->user].name);
+    record(users[session->user].name, "Session ended");
     return 1;
 }
 
@@ -276,37 +346,137 @@ uint32_t SessionSetValue(GUID sessionId, const char *userName, const char *passw
                          uint64_t clientSalt, const char *variable, double value, const char *text, uint64_t status,
                          FILETIME timestamp, char *errorInfo)
 {
-    snprintf(errorInfo, 1024, "not available");
-    return E_FAIL;
+    Variable *target = findVariable(variable);
+    int64_t now = fileTimeNow(), time = ((int64_t)timestamp.high << 32) | (uint32_t)timestamp.low;
+    const char *reason = NULL;
+    uint32_t result = E_FAIL;
+    text = text ? text : "";
+    if (!findSession(sessionId)) {
+        reason = "unknown session";
+    } else if (logon(userName, password, serverSalt, clientSalt) < 0) {
+        reason = "logon of user denied";
+        result = SEC_E_LOGON_DENIED;
+    } else if (!target) {
+        reason = "unknown variable '%s'";
+    } else if (target->text && !*text) {
+        reason = "empty value for text variable '%s'";
+    } else if (time > now) {
+        reason = "timestamp for variable '%s' is in the future";
+    }
+    if (reason) {
+        snprintf(errorInfo, 1024, reason, variable);
+        return result;
+    }
+    time = time ? time : now;
+    if (target->text) {
+        snprintf(target->string, sizeof target->string, "%s", text);
+        record(userName, "%s = %s", variable, text);
+    } else {
+        target->number = value;
+        record(userName, "%s = %g", variable, value);
+    }
+    target->status = status;
+    target->time = (FILETIME){(int32_t)time, (int32_t)(time >> 32)};
+    for (int i = 0; i < MAX_ITEMS; i++) {
+        if (sessions[i].used && sessions[i].onChange && sessions[i].advised[target - variables]) {
+            report(&sessions[i], target);
+        }
+    }
+    return S_OK;
 }
 
 int BulkAdviseVariablesForSession(GUID sessionId, const char **names, int count)
 {
-    return 0;
+    Session *session = findSession(sessionId);
+    for (int i = 0; i < count; i++) {
+        if (!findVariable(names[i])) {
+            return 0;
+        }
+    }
+    for (int i = 0; session && i < count; i++) {
+        session->advised[findVariable(names[i]) - variables] = 1;
+    }
+    return session != NULL;
 }
 
 int RegisterBulkChangeEvent(GUID sessionId, OnBulkChange callback)
 {
-    return 0;
+    Session *session = findSession(sessionId);
+    if (!session) {
+        return 0;
+    }
+    session->onChange = callback;
+    for (int i = 0; callback && i < variableCount; i++) {
+        if (session->advised[i]) {
+            report(session, &variables[i]);
+        }
+    }
+    return 1;
 }
 
 int BulkUnadviseAllVariablesForSession(GUID sessionId)
 {
-    return 0;
+    Session *session = findSession(sessionId);
+    if (session) {
+        memset(session->advised, 0, sizeof session->advised);
+    }
+    return session != NULL;
 }
 
+/* The filter is a comma-separated list of variable names; an empty one keeps all. */
 uint32_t QueryAlarmAsXml(const char *server, const char *project, const char *connector, const char *filter,
                          uint16_t **result, char *errorInfo)
 {
+    char *xml, *names = strdup(filter), *save;
+    size_t size;
+    uint32_t code = reach(server, project, connector, errorInfo);
     *result = NULL;
-    snprintf(errorInfo, 1024, "not available");
-    return E_FAIL;
+    if (code != S_OK) {
+        free(names);
+        return code;
+    }
+    FILE *out = open_memstream(&xml, &size);
+    fputs("<Alarms>", out);
+    for (int i = 0; i < alarmCount; i++) {
+        int kept = !*filter;
+        strcpy(names, filter);
+        for (char *name = strtok_r(names, ", ", &save); name; name = strtok_r(NULL, ", ", &save)) {
+            kept |= strcmp(name, alarms[i].variable) == 0;
+        }
+        if (kept) {
+            fprintf(out, "<Alarm><ms_timestamp>%" PRId64 "</ms_timestamp>", alarms[i].ms);
+            xmlText(out, "variable", alarms[i].variable);
+            xmlText(out, "text", alarms[i].text);
+            fputs("</Alarm>", out);
+        }
+    }
+    fputs("</Alarms>", out);
+    free(names);
+    return finish(out, &xml, result);
 }
 
+/* The filter is <Event><ms_timestamp>N</ms_timestamp></Event>: only events after N; an empty one keeps all. */
 uint32_t QueryEventAsXml(const char *server, const char *project, const char *connector, const char *filter,
                          uint16_t **result, char *errorInfo)
 {
+    char *xml, *from = strstr(filter, "<ms_timestamp>");
+    size_t size;
+    int64_t after = from ? strtoll(from + strlen("<ms_timestamp>"), NULL, 10) : INT64_MIN;
+    uint32_t code = reach(server, project, connector, errorInfo);
     *result = NULL;
-    snprintf(errorInfo, 1024, "not available");
-    return E_FAIL;
+    if (code != S_OK) {
+        return code;
+    }
+    FILE *out = open_memstream(&xml, &size);
+    fputs("<Events>", out);
+    for (int i = eventCount - 1; i >= 0; i--) {
+        if (events[i].ms > after) {
+            fprintf(out, "<Event><ms_timestamp>%" PRId64 "</ms_timestamp>", events[i].ms);
+            xmlText(out, "user", events[i].user);
+            xmlText(out, "text", events[i].text);
+            fputs("</Event>", out);
+        }
+    }
+    fputs("</Events>", out);
+    return finish(out, &xml, result);
 }
