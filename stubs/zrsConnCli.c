@@ -96,7 +96,15 @@ static void xmlText(FILE *out, const char *tag, const char *text)
 {
     fprintf(out, "<%s>", tag);
     for (; *text; text++) {
-        fputs(*text == '&' ? "&amp;" : *text == '<' ? "&lt;" : *text == '>' ? "&gt;" : (char[]){*text, 0}, out);
+        if (*text == '&') {
+            fputs("&amp;", out);
+        } else if (*text == '<') {
+            fputs("&lt;", out);
+        } else if (*text == '>') {
+            fputs("&gt;", out);
+        } else {
+            fputc(*text, out);
+        }
     }
     fprintf(out, "</%s>", tag);
 }
@@ -274,15 +282,15 @@ uint32_t StartSession(const char *server, const char *project, const char *conne
     char reason[1024];
     uint32_t result = reach(server, project, connector, reason);
     int user = result == S_OK ? logon(userName, password, serverSalt, clientSalt) : -1;
-    Session *session = NULL;
-    for (int i = MAX_ITEMS - 1; i >= 0; i--) {
-        session = sessions[i].used ? session : &sessions[i];
+    Session *session = sessions;
+    while (session < sessions + MAX_ITEMS && session->used) {
+        session++;
     }
     if (result == S_OK && user < 0) {
         snprintf(reason, sizeof reason, "logon of user '%s' denied", userName);
         result = SEC_E_LOGON_DENIED;
     }
-    if (result == S_OK && !session) {
+    if (result == S_OK && session == sessions + MAX_ITEMS) {
         snprintf(reason, sizeof reason, "no more sessions");
         result = E_FAIL;
     }

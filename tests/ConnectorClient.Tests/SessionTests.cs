@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
