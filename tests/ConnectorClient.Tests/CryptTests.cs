@@ -1,3 +1,4 @@
+using System;
 using System.Text.RegularExpressions;
 using Scada.WebEngine.CryptShared;
 using Xunit;
@@ -26,6 +27,15 @@ namespace Scada.WebEngine.ConnectorClient.Tests
             Assert.Matches(new Regex("^[0-9a-f]{16}$"), SaltGenerator.GetNewSaltAsString());
             Assert.NotEqual(SaltGenerator.GetNewSaltAsULong(), SaltGenerator.GetNewSaltAsULong());
             Assert.NotEqual(PasswordCrypt.GetNewSalt(), PasswordCrypt.GetNewSalt());
+        }
+
+        [Fact]
+        public void AutologinPrivateKeyIsReadFromTheEnvironmentNotTheBinary()
+        {
+            Environment.SetEnvironmentVariable("SCADA_AUTOLOGIN_CLIENT_HASH", "12345");
+            try { Assert.Equal(12345UL, KeysForAutologin.ClientHash); }
+            finally { Environment.SetEnvironmentVariable("SCADA_AUTOLOGIN_CLIENT_HASH", null); }
+            Assert.Throws<InvalidOperationException>(() => KeysForAutologin.ClientHash);
         }
     }
 }

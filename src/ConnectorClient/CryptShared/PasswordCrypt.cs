@@ -94,9 +94,10 @@ namespace Scada.WebEngine.CryptShared {
         public static readonly ulong ServerHash = 16121307890083696745;
 
         /// <summary>
-        /// private key
+        /// private key, read from the environment variable SCADA_AUTOLOGIN_CLIENT_HASH
         /// </summary>
-        public static readonly ulong ClientHash = 7845173509284414286;
+        public static ulong ClientHash => ulong.Parse(Environment.GetEnvironmentVariable("SCADA_AUTOLOGIN_CLIENT_HASH")
+            ?? throw new InvalidOperationException("SCADA_AUTOLOGIN_CLIENT_HASH is not set"));
 
     }
 }
