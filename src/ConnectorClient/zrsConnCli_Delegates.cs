@@ -7,7 +7,7 @@ namespace Scada.WebEngine.ConnectorClient {
     internal class NativeFunctionsDelegates {
         [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Auto)]
         public delegate void OnBulkChange(string szVariableName, ulong ullStatus,
-            System.Runtime.InteropServices.ComTypes.FILETIME cTimestamp, byte bDataType, double dDataDouble, string szDataString);
+            FILETIME cTimestamp, byte bDataType, double dDataDouble, string szDataString);
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         public delegate void OnSessionAbort(IntPtr pSessionId);
         [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Auto)]

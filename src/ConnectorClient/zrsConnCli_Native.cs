@@ -8,7 +8,7 @@ namespace Scada.WebEngine.ConnectorClient
     /// <summary>
     /// Implementation of INativeFunctions
     /// </summary>
-    internal class NativeFunctions : Scada.WebEngine.ConnectorClient.INativeFunctions {
+    internal class NativeFunctions : INativeFunctions {
 
         /// <summary>
         /// Needed for login verification
@@ -91,7 +91,7 @@ namespace Scada.WebEngine.ConnectorClient
         [DllImport("zrsConnCli.dll", EntryPoint = "RegisterSessionEndEvent", CharSet = CharSet.Auto)]
         static private extern bool RegisterSessionEndEvent(
           Guid cSessionID,
-          Scada.WebEngine.ConnectorClient.NativeFunctionsDelegates.OnSessionAbort pDelegate
+          NativeFunctionsDelegates.OnSessionAbort pDelegate
         );
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace Scada.WebEngine.ConnectorClient
             double dValue,
             string szValue,
             UInt64 ullStatus,
-            System.Runtime.InteropServices.ComTypes.FILETIME dTimestamp,
+            FILETIME dTimestamp,
             StringBuilder szErrorInfo
         );
 
@@ -157,7 +157,7 @@ namespace Scada.WebEngine.ConnectorClient
         [DllImport("zrsConnCli.dll", EntryPoint = "RegisterBulkChangeEvent", CharSet = CharSet.Auto)]
         static private extern bool RegisterBulkChangeEvent(
           Guid cSessionID,
-            Scada.WebEngine.ConnectorClient.NativeFunctionsDelegates.OnBulkChange pDelegate
+            NativeFunctionsDelegates.OnBulkChange pDelegate
         );
 
         /// <summary>
@@ -174,7 +174,7 @@ namespace Scada.WebEngine.ConnectorClient
         /// <param name="pDelegate">function pointer</param>
         [DllImport("zrsConnCli.dll", EntryPoint = "SetLogMessageFunction", CharSet = CharSet.Auto)]
         static private extern void SetLogMessageFunction(
-            Scada.WebEngine.ConnectorClient.NativeFunctionsDelegates.OnLogMessage pDelegate);
+            NativeFunctionsDelegates.OnLogMessage pDelegate);
 
         /// <summary>
         /// Allocates eine Liste von Alarmen und Meldungen aud der Vergangenheit 
@@ -216,12 +216,12 @@ namespace Scada.WebEngine.ConnectorClient
             out IntPtr pszResult,
             StringBuilder szErrorInfo);
 
-        bool Scada.WebEngine.ConnectorClient.INativeFunctions.EndSession(Guid sessionId) {
+        bool INativeFunctions.EndSession(Guid sessionId) {
             new DllLoaderZrsConnCli();
             return EndSession(sessionId);
         }
 
-        uint Scada.WebEngine.ConnectorClient.INativeFunctions.StartSession(string szServer, string szProject,
+        uint INativeFunctions.StartSession(string szServer, string szProject,
             string szConnector, string szUsername, string szPassword, ulong nServerSalt, ulong nClientSalt, out Guid sessionId,
             out uint nLevel1, out uint nLevel2, out uint nLevel3, out uint nLevel4) {
             new DllLoaderZrsConnCli();
@@ -229,20 +229,20 @@ namespace Scada.WebEngine.ConnectorClient
                 out nLevel1, out nLevel2, out nLevel3, out nLevel4);
         }
 
-        void Scada.WebEngine.ConnectorClient.INativeFunctions.CleanSessionManagement() {
+        void INativeFunctions.CleanSessionManagement() {
             new DllLoaderZrsConnCli();
             CleanSessionManagement();
         }
 
-        bool Scada.WebEngine.ConnectorClient.INativeFunctions.RegisterSessionEndEvent(Guid cSessionId,
-            Scada.WebEngine.ConnectorClient.NativeFunctionsDelegates.OnSessionAbort pDelegate) {
+        bool INativeFunctions.RegisterSessionEndEvent(Guid cSessionId,
+            NativeFunctionsDelegates.OnSessionAbort pDelegate) {
             new DllLoaderZrsConnCli();
             return RegisterSessionEndEvent(cSessionId, pDelegate);
         }
 
-        uint Scada.WebEngine.ConnectorClient.INativeFunctions.SessionSetValue(Guid sessionId, string szUsername,
+        uint INativeFunctions.SessionSetValue(Guid sessionId, string szUsername,
             string szPassword, ulong nServerSalt, ulong nClientSalt, string szVariable, double dValue, string szValue,
-            ulong ullStatus, System.Runtime.InteropServices.ComTypes.FILETIME dTimestamp, out string szErrorInfo) {
+            ulong ullStatus, FILETIME dTimestamp, out string szErrorInfo) {
             new DllLoaderZrsConnCli();
             var szErrorInfo_tmp = new StringBuilder(1024);
             var result = SessionSetValue(sessionId, szUsername, szPassword, nServerSalt, nClientSalt, szVariable, dValue,
@@ -251,24 +251,24 @@ namespace Scada.WebEngine.ConnectorClient
             return result;
         }
 
-        bool Scada.WebEngine.ConnectorClient.INativeFunctions.BulkAdviseVariablesForSession(Guid cSessionId, string[] pVariables) {
+        bool INativeFunctions.BulkAdviseVariablesForSession(Guid cSessionId, string[] pVariables) {
             new DllLoaderZrsConnCli();
             return BulkAdviseVariablesForSession(cSessionId, pVariables, pVariables.Length);
         }
 
-        bool Scada.WebEngine.ConnectorClient.INativeFunctions.RegisterBulkChangeEvent(Guid cSessionId,
-            Scada.WebEngine.ConnectorClient.NativeFunctionsDelegates.OnBulkChange pDelegate) {
+        bool INativeFunctions.RegisterBulkChangeEvent(Guid cSessionId,
+            NativeFunctionsDelegates.OnBulkChange pDelegate) {
             new DllLoaderZrsConnCli();
             return RegisterBulkChangeEvent(cSessionId, pDelegate);
         }
 
-        bool Scada.WebEngine.ConnectorClient.INativeFunctions.BulkUnadviseAllVariablesForSession(Guid cSessionId) {
+        bool INativeFunctions.BulkUnadviseAllVariablesForSession(Guid cSessionId) {
             new DllLoaderZrsConnCli();
             return BulkUnadviseAllVariablesForSession(cSessionId);
         }
 
-        void Scada.WebEngine.ConnectorClient.INativeFunctions.RegisterLogMessageEvent(
-            Scada.WebEngine.ConnectorClient.NativeFunctionsDelegates.OnLogMessage pDelegate) {
+        void INativeFunctions.RegisterLogMessageEvent(
+            NativeFunctionsDelegates.OnLogMessage pDelegate) {
             new DllLoaderZrsConnCli();
             SetLogMessageFunction(pDelegate);
         }
@@ -278,7 +278,7 @@ namespace Scada.WebEngine.ConnectorClient
         /// </summary>
         /// <param name="pointer"></param>
         /// <returns></returns>
-        private string MarshalInPtrToString(IntPtr pointer) {
+        private string MarshalIntPtrToString(IntPtr pointer) {
             var result = "";
             if (pointer != IntPtr.Zero) {
                 result = Marshal.PtrToStringUni(pointer);
@@ -289,25 +289,23 @@ namespace Scada.WebEngine.ConnectorClient
             return result;
         }
 
-        uint Scada.WebEngine.ConnectorClient.INativeFunctions.QueryAlarmAsXml(string szServer, string szProject, string szConnector,
+        uint INativeFunctions.QueryAlarmAsXml(string szServer, string szProject, string szConnector,
             string szFilter, out string szResult, out string szErrorInfo) {
             new DllLoaderZrsConnCli();
             var szErrorInfo_tmp = new StringBuilder(1024);
-            var pszResult_tmp = new IntPtr();
 
-            var result = QueryAlarmAsXml(szServer, szProject, szConnector, szFilter, out pszResult_tmp, szErrorInfo_tmp);
-            szResult = MarshalInPtrToString(pszResult_tmp);
+            var result = QueryAlarmAsXml(szServer, szProject, szConnector, szFilter, out var pszResult_tmp, szErrorInfo_tmp);
+            szResult = MarshalIntPtrToString(pszResult_tmp);
             szErrorInfo = szErrorInfo_tmp.ToString();
             return result;
         }
 
-        uint Scada.WebEngine.ConnectorClient.INativeFunctions.QueryEventAsXml(string szServer, string szProject, string szConnector,
+        uint INativeFunctions.QueryEventAsXml(string szServer, string szProject, string szConnector,
             string szFilter, out string szResult, out string szErrorInfo) {
             new DllLoaderZrsConnCli();
             var szErrorInfo_tmp = new StringBuilder(1024);
-            var pszResult_tmp = new IntPtr();
-            var result = QueryEventAsXml(szServer, szProject, szConnector, szFilter, out pszResult_tmp, szErrorInfo_tmp);
-            szResult = MarshalInPtrToString(pszResult_tmp);
+            var result = QueryEventAsXml(szServer, szProject, szConnector, szFilter, out var pszResult_tmp, szErrorInfo_tmp);
+            szResult = MarshalIntPtrToString(pszResult_tmp);
             szErrorInfo = szErrorInfo_tmp.ToString();
             return result;
         }
