@@ -143,7 +143,7 @@ namespace Scada.WebEngine.ConnectorClient
         /// <param name="timeStamp">expecting UTC timeStamp</param>
         /// <returns>the FILETIME object of the timestamp</returns>
         internal static FILETIME DateTimeToFileTime(DateTime timeStamp) {
-            var iFileTime = default(long);
+            long iFileTime = 0;
 
             // If the given time is not specified, or it is 2000-01-01, return 0.
             if (timeStamp > new DateTime(2000, 1, 1)) {

@@ -59,7 +59,7 @@ namespace Scada.WebEngine.CryptShared {
                 }
             }
 
-            Array.Resize<byte>(ref key, 16);
+            Array.Resize(ref key, 16);
 
             Aes aes = Aes.Create();
             aes.KeySize = 128;
